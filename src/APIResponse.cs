@@ -7,6 +7,7 @@
 using System;
 using System.IO;
 using System.Net.Http;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using System.Text;
 
@@ -56,15 +57,22 @@ namespace BelriZa
             _body = body;
 
             // Parsing runs only when error is null; otherwise Data stays default and IsSuccess
-            // stays false. A body that does not match ResponseDataType makes ReadObject throw out
-            // of this constructor.
+            // stays false. A body that does not match ResponseDataType becomes the Error, with
+            // Data default and IsSuccess false.
             if (error == null)
             {
                 DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(ResponseDataType));
                 MemoryStream stream = new MemoryStream(UTF8Encoding.UTF8.GetBytes(body));
 
-                _data = (ResponseDataType) serializer.ReadObject(stream);
-                _isSuccess = true;
+                try
+                {
+                    _data = (ResponseDataType) serializer.ReadObject(stream);
+                    _isSuccess = true;
+                }
+                catch (SerializationException ex)
+                {
+                    _error = ex;
+                }
             }
         }
     }

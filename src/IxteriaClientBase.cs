@@ -79,6 +79,10 @@ namespace BelriZa
 
             HttpClient http = new HttpClient();
 
+            // Set once the callback has been handed the outcome, so that an exception the callback
+            // itself throws is not reported back to it as a second outcome.
+            bool reported = false;
+
             try
             {
                 // Headers go on DefaultRequestHeaders, which here affects only this request
@@ -109,6 +113,7 @@ namespace BelriZa
 
                 if (response.IsSuccessStatusCode)
                 {
+                    reported = true;
                     callback(null, response, result);
                 }
                 else
@@ -137,10 +142,11 @@ namespace BelriZa
                         error = new Exception("Server did not return a success response");
                     }
 
+                    reported = true;
                     callback(error, response, result);
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!reported)
             {
                 // The check compares the exact type name, so only HttpRequestException itself, not
                 // a derived type, is wrapped with the connection message, which keeps the original

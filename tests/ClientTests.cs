@@ -6,6 +6,8 @@ using System;
 using System.Json;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.Serialization;
+using System.Threading;
 using System.Threading.Tasks;
 using BelriZa.Stubs;
 using Xunit;
@@ -180,6 +182,63 @@ namespace BelriZa.Tests
                 Assert.Equal(status, result.Response.StatusCode);
                 Assert.Contains(message, result.Error.Message);
             }
+        }
+
+        /// <summary>
+        /// Runs posted work at once and keeps what it throws, so that an exception escaping a
+        /// callback reaches the test instead of ending the run.
+        /// </summary>
+        private class CatchingContext : SynchronizationContext
+        {
+            public readonly TaskCompletionSource<Exception> Thrown = new TaskCompletionSource<Exception>();
+
+            public override void Post(SendOrPostCallback work, object state)
+            {
+                try
+                {
+                    work(state);
+                }
+                catch (Exception ex)
+                {
+                    Thrown.TrySetResult(ex);
+                }
+            }
+        }
+
+        [Fact]
+        public void EachRequestCallsBackOnce()
+        {
+            JsonObject data = Data("555-0601", "Engines");
+            data.Add("verified_by_facebook", "yes");
+            Create(Script, "once-1", data);
+
+            var result = Await<ServiceClient.GetApplicationVerificationResponse>(done =>
+                new ServiceClient(Id, Secret).GetApplicationVerification(Script, "once-1", r => done(r)));
+
+            Assert.False(result.IsSuccess);
+            Assert.IsType<SerializationException>(result.Error);
+            Assert.Equal(HttpStatusCode.OK, result.Response.StatusCode);
+
+            int calls = 0;
+            CatchingContext context = new CatchingContext();
+            SynchronizationContext original = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(context);
+            try
+            {
+                new ServiceClient(Id, Secret).GetApplicationScore(Script, "once-1", r =>
+                {
+                    calls++;
+                    throw new InvalidOperationException("callback failed");
+                });
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(original);
+            }
+
+            Assert.True(context.Thrown.Task.Wait(TimeSpan.FromSeconds(10)), "the callback's exception was lost");
+            Assert.Equal("callback failed", context.Thrown.Task.Result.Message);
+            Assert.Equal(1, calls);
         }
 
         [Fact]
