@@ -98,12 +98,12 @@ namespace BelriZa
             // The string to sign is the four fields joined by newlines; for a GET with no body it
             // is "GET", an empty line, the date, then a path such as "/ClientScore/a1".
             // AbsolutePath excludes the query, so query values are not part of the signature.
-            byte[] b = Encode(method + "\n" +
-                              contentMd5 + "\n" +
-                              date + "\n" +
-                              uriAbsolutePath, this._APISecret);
+            byte[] signature = Encode(method + "\n" +
+                                      contentMd5 + "\n" +
+                                      date + "\n" +
+                                      uriAbsolutePath, this._APISecret);
 
-            return (authKeyPrefix + Convert.ToBase64String(b));
+            return (authKeyPrefix + Convert.ToBase64String(signature));
         }
 
         /// <summary>
@@ -116,9 +116,7 @@ namespace BelriZa
 
 
             // Convert the input string to a byte array and compute the hash.
-            byte[] b4 = System.Text.Encoding.UTF8.GetBytes(input);
-
-            byte[] data = md5Hasher.ComputeHash(b4);
+            byte[] data = md5Hasher.ComputeHash(Encoding.UTF8.GetBytes(input));
 
             // Create a new Stringbuilder to collect the bytes
             // and create a string.
